@@ -25,7 +25,7 @@ namespace ValdeVo.Sample
         private static void usage()
         {
             Console.WriteLine("USAGE:");
-            Console.WriteLine("  pdfToolboxDotNetSampleThreadSafe <keycode1> [<keycode2]> <kfp> <inputfolder> <outputfolder [--report]");
+            Console.WriteLine("  pdfToolboxDotNetSampleThreadSafe <keycode1> [<keycode2>] <kfp> <inputfolder> <outputfolder> [--report]");
         }
 
         static void Main(string[] argv)
@@ -406,7 +406,7 @@ namespace ValdeVo.Sample
                 UserData uData = userDataDefaults;
                 if (pUserData != IntPtr.Zero)
                 {
-                    uData = (UserData)Marshal.PtrToStructure(pUserData, typeof(UserData));
+                    uData = (UserData)GCHandle.FromIntPtr(pUserData).Target;
                 }
                 return uData;
             }
@@ -654,15 +654,13 @@ namespace ValdeVo.Sample
                 // run profile with all callbacks
                 SynchronizedConsoleLog2(String.Format("Running preflight profile '{0}'", kfp), userData.logstream);
 
-                // The struct is copied into unmanaged memory so the engine can pass it back to
-                // every callback as a raw pointer. Each callback reads its own copy with
-                // PtrToStructure, so field changes made inside a callback stay local to that call.
-                var pUserData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UserData)));
-                // The last argument is false because the block comes straight from AllocHGlobal
-                // and holds no earlier structure to free.
-                Marshal.StructureToPtr(userData, pUserData, false);
-                // The same pointer is given for every callback slot and as the final argument. It
-                // must stay allocated until PTB_PreflightRelease has run below.
+                // The struct is boxed behind a GCHandle so the engine can pass it back to every
+                // callback as a raw pointer. Each callback unboxes its own copy, so field changes
+                // made inside a callback stay local to that call.
+                var hUserData = GCHandle.Alloc(userData);
+                var pUserData = GCHandle.ToIntPtr(hUserData);
+                // The same pointer is given for every callback slot and as the final argument. The
+                // handle must stay allocated until PTB_PreflightRelease has run below.
                 err = PTB_Preflight(pdf, kfp, dynParamCB, pUserData, sequenceCallback, pUserData, fixupCallback, pUserData, hitCallback, pUserData, progressCallback, pUserData, saveCallback, pUserData, sequenceSaveCallback, pUserData, false, 0, 0, CPreflight.PTB_MAX_END_PAGE, idResult, pUserData);
 
                 // create XML report
@@ -688,9 +686,9 @@ namespace ValdeVo.Sample
 
                 // cleanup
                 PTB_PreflightRelease(idResult, IntPtr.Zero);
-                // The block is freed only after the report and the release, because both still
+                // The handle is freed only after the report and the release, because both still
                 // receive pUserData.
-                Marshal.FreeHGlobal(pUserData);
+                hUserData.Free();
 
                 return err;
             }

@@ -76,8 +76,7 @@ namespace ValdeVo.Sample
             {
                 Console.WriteLine(cfg.error);
                 usage();
-                // returnVal is still 0 here, so an argument error exits with 0.
-                Environment.Exit(returnVal);
+                Environment.Exit(100);
             }
             InputQueue.collect(cfg.inputFolder);
 
@@ -411,6 +410,17 @@ namespace ValdeVo.Sample
                 return uData;
             }
 
+            private static void MarshallUserData(UserData uData, IntPtr pUserData)
+            {
+                // The changed copy is stored back, so the change holds for the callbacks that
+                // follow. A zero pointer has nothing to store it in.
+                if (pUserData != IntPtr.Zero)
+                {
+                    GCHandle hUserData = GCHandle.FromIntPtr(pUserData);
+                    hUserData.Target = uData;
+                }
+            }
+
             public static String sequenceSaveCB(PTB_ESequenceReason reason, TStringID idCurrentPath, IntPtr userData)
             {
                 UserData uData = UnMarshallUserData(userData);
@@ -497,8 +507,8 @@ namespace ValdeVo.Sample
                         SynchronizedConsoleLog2("Sequence step ends", uData.logstream);
                         break;
                 }
-                // This writes to the local copy only.
                 uData.tab = tmpString;
+                MarshallUserData(uData, userData);
             }
 
             public static String iccSaveCB(TStringID currentPath, IntPtr userData)
@@ -586,16 +596,16 @@ namespace ValdeVo.Sample
                         tmpString = "Signature validity is unknown, An error occurred while attempting to validate the signature.";
                         break;
                     case PTB_EPCertStatus.PCert_Unsigned_Modified:
-                        tmpString = "Signature is valid. Document has been altered or corrupted since it was signed.";
-                        break;
-                    case PTB_EPCertStatus.PCert_Unsigned_Unmodified:
-                        tmpString = "Signature is valid. Document has not been changed since this signature was applied.";
-                        break;
-                    case PTB_EPCertStatus.PCert_Signed_Modified:
                         tmpString = "Signature is invalid. Document has been altered or corrupted since it was signed.";
                         break;
-                    case PTB_EPCertStatus.PCert_Signed_Unmodified:
+                    case PTB_EPCertStatus.PCert_Unsigned_Unmodified:
                         tmpString = "Signature is invalid. Document has not been changed since this signature was applied.";
+                        break;
+                    case PTB_EPCertStatus.PCert_Signed_Modified:
+                        tmpString = "Signature is valid. Document has been altered or corrupted since it was signed.";
+                        break;
+                    case PTB_EPCertStatus.PCert_Signed_Unmodified:
+                        tmpString = "Signature is valid. Document has not been changed since this signature was applied.";
                         break;
                 }
                 uData.logstream.WriteLine("Status: " + tmpString);
@@ -619,6 +629,7 @@ namespace ValdeVo.Sample
                 {
                     uData.logstream.WriteLine(String.Format(uData.tab + "{0}%", val));
                     uData.lastval = (uint)val;
+                    MarshallUserData(uData, userData);
                 }
                 return true;
             }
@@ -632,6 +643,7 @@ namespace ValdeVo.Sample
                 {
                     uData.logstream.WriteLine(String.Format(uData.tab + "{0}%", val));
                     uData.lastval = (uint)val;
+                    MarshallUserData(uData, userData);
                 }
                 return true;
             }
@@ -655,8 +667,8 @@ namespace ValdeVo.Sample
                 SynchronizedConsoleLog2(String.Format("Running preflight profile '{0}'", kfp), userData.logstream);
 
                 // The struct is boxed behind a GCHandle so the engine can pass it back to every
-                // callback as a raw pointer. Each callback unboxes its own copy, so field changes
-                // made inside a callback stay local to that call.
+                // callback as a raw pointer. Each callback unboxes its own copy, and a callback that
+                // changes a field stores its copy back.
                 var hUserData = GCHandle.Alloc(userData);
                 var pUserData = GCHandle.ToIntPtr(hUserData);
                 // The same pointer is given for every callback slot and as the final argument. The

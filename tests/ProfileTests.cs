@@ -78,7 +78,7 @@ public class ProfileTests
         Assert.Contains("Hit with severity 'Warning': RGB-used", log);
         Assert.Contains("Hit with severity 'Error': uses-JavaScript", log);
         Assert.Contains("Saving PDF file: " + resultPDF, log);
-        Assert.Contains("Fixup \"Save-unchanged\"" + Environment.NewLine + "  Status: Success", log);
+        Assert.Contains("\tFixup \"Save-unchanged\"" + Environment.NewLine + "\t  Status: Success", log);
         Assert.Contains("Sequence result: Error", log);
         Assert.Contains("Sequence step ends", log);
         Assert.Contains("Creating XMLV2 report '" + report + "'", log);

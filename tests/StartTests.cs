@@ -47,7 +47,7 @@ public class StartTests
         Assert.Contains("( the licence keycode is refused)", printed);
 
         (code, printed) = RunProgram("KEY", Profile(), Path.Combine(dir, "missing"), output);
-        Assert.Equal(0, code);
+        Assert.Equal(100, code);
         Assert.Contains("the given inputfolder is not usable: " + Path.Combine(dir, "missing"), printed);
         Assert.Contains("USAGE:", printed);
     }

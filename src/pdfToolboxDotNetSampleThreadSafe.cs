@@ -31,11 +31,10 @@ namespace ValdeVo.Sample
         static void Main(string[] argv)
         {
             int returnVal = 0;
-            TVersion version;
 
             try
             {
-                version = new TVersion();
+                TVersion version = new TVersion();
                 PTB_LibAPIGetVersion(version);
                 string ext = "";
                 // The suffix example is " (x64 threadSafe)" when both flags are set, " (x64)" when
@@ -240,11 +239,10 @@ namespace ValdeVo.Sample
                     String name = Path.GetFileNameWithoutExtension(pdf);
                     String resultPDF = Path.Combine(cfg.outputFolder, name + ".pdf");
                     // A null report path tells doKfpProfile to skip the XML report step.
-                    String report = (cfg.report_wanted ? (Path.Combine(cfg.outputFolder, name + ".xml")) : null);
+                    String report = cfg.report_wanted ? Path.Combine(cfg.outputFolder, name + ".xml") : null;
                     String logFile = Path.Combine(cfg.outputFolder, name + ".log");
 
-                    UserData userData;
-                    userData = new UserData();
+                    UserData userData = new UserData();
                     userData.destFile = resultPDF;
                     userData.lastval = 0;
                     userData.tab = "";
@@ -300,8 +298,7 @@ namespace ValdeVo.Sample
                 PTB_PRCGetDynParamData(idParam, PTB_PRCEDataType.EAPI_ValueName, name);
                 if (getString(name) == "test")
                 {
-                    String newValue = "100";
-                    PTB_PRCSetDynParamValueString(idParam, newValue);
+                    PTB_PRCSetDynParamValueString(idParam, "100");
                 }
             }
 
@@ -324,8 +321,7 @@ namespace ValdeVo.Sample
 
             public static void fixupCB(String fixupName, PTB_EFixupState state, TStringID idReason, IntPtr userData)
             {
-                UserData uData;
-                uData = UnMarshallUserData(userData);
+                UserData uData = UnMarshallUserData(userData);
                 // The finished state writes nothing. Only success or failure entries are logged,
                 // and a state outside those two leaves Status blank.
                 if (state != PTB_EFixupState.Fixup_Finished)
@@ -624,11 +620,11 @@ namespace ValdeVo.Sample
                 UserData uData = UnMarshallUserData(userData);
                 // The percentage uses integer math, for example current 37 and max 200 give 18. A
                 // line is written only when the value rises above lastval.
-                var val = (current * 100 / max);
+                var val = current * 100 / max;
                 if (uData.lastval < val)
                 {
                     uData.logstream.WriteLine(String.Format(uData.tab + "{0}%", val));
-                    uData.lastval = (uint)val;
+                    uData.lastval = val;
                     MarshallUserData(uData, userData);
                 }
                 return true;
@@ -638,11 +634,11 @@ namespace ValdeVo.Sample
             {
                 UserData uData = UnMarshallUserData(userData);
                 // This is the same calculation for the overload without a part or string.
-                var val = (current * 100 / max);
+                var val = current * 100 / max;
                 if (uData.lastval < val)
                 {
                     uData.logstream.WriteLine(String.Format(uData.tab + "{0}%", val));
-                    uData.lastval = (uint)val;
+                    uData.lastval = val;
                     MarshallUserData(uData, userData);
                 }
                 return true;

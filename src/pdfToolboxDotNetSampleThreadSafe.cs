@@ -452,13 +452,13 @@ namespace ValdeVo.Sample
             public static void sequenceCB(String profile, String rule, String fixup, String action, PTB_ESequenceState state, IntPtr userData)
             {
                 UserData uData = UnMarshallUserData(userData);
-                String tmpString = uData.tab;
+                String tab = uData.tab;
                 switch (state)
                 {
                     case PTB_ESequenceState.Seq_MessageBegin:
                         // The step start sets the indent to a tab for result lines, and the step
                         // end clears it.
-                        tmpString = "\t";
+                        tab = "\t";
                         var msg = "";
                         // Later fields overwrite earlier ones, so the message names the most
                         // specific one given: action, then fixup, rule, profile.
@@ -481,29 +481,29 @@ namespace ValdeVo.Sample
                         SynchronizedConsoleLog2("Sequence step begins " + msg, uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_Nothing:
-                        SynchronizedConsoleLog2(tmpString + "Sequence result: None", uData.logstream);
+                        SynchronizedConsoleLog2(tab + "Sequence result: None", uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_Info:
-                        SynchronizedConsoleLog2(tmpString + "Sequence result: Info", uData.logstream);
+                        SynchronizedConsoleLog2(tab + "Sequence result: Info", uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_Warning:
-                        SynchronizedConsoleLog2(tmpString + "Sequence result: Warning", uData.logstream);
+                        SynchronizedConsoleLog2(tab + "Sequence result: Warning", uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_Error:
-                        SynchronizedConsoleLog2(tmpString + "Sequence result: Error", uData.logstream);
+                        SynchronizedConsoleLog2(tab + "Sequence result: Error", uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_Success:
-                        SynchronizedConsoleLog2(tmpString + "Sequence result: Success", uData.logstream);
+                        SynchronizedConsoleLog2(tab + "Sequence result: Success", uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_Failure:
-                        SynchronizedConsoleLog2(tmpString + "Sequence result: Failure", uData.logstream);
+                        SynchronizedConsoleLog2(tab + "Sequence result: Failure", uData.logstream);
                         break;
                     case PTB_ESequenceState.Seq_MessageEnd:
-                        tmpString = "";
+                        tab = "";
                         SynchronizedConsoleLog2("Sequence step ends", uData.logstream);
                         break;
                 }
-                uData.tab = tmpString;
+                uData.tab = tab;
                 MarshallUserData(uData, userData);
             }
 
@@ -725,12 +725,12 @@ namespace ValdeVo.Sample
             /// <summary>
             /// The message always goes to the console, and to the file only when a writer exists.
             /// </summary>
-            private static void SynchronizedConsoleLog2(string p, StreamWriter streamWriter)
+            private static void SynchronizedConsoleLog2(string msg, StreamWriter streamWriter)
             {
-                SynchronizedConsoleLog(p);
+                SynchronizedConsoleLog(msg);
                 if (streamWriter != null)
                 {
-                    streamWriter.WriteLine(p);
+                    streamWriter.WriteLine(msg);
                 }
             }
         }
